@@ -177,7 +177,7 @@ public static class Preparation
     {
         if (!Regex.IsMatch(name, @"\A[a-zA-Z0-9_\-]+\.img\z", RegexOptions.IgnoreCase)) throw new InvalidDataException("Invalid image path.");
         var combined = Path.GetFullPath(Path.Combine(root, name));
-        var prefix = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        var prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!combined.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Image path is outside the selected folder.");
         if (File.Exists(combined) && (File.GetAttributes(combined) & FileAttributes.ReparsePoint) != 0) throw new IOException("Links cannot be used as cached images.");
         return combined;

@@ -92,9 +92,10 @@ public class ReaderTests : IDisposable
     {
         byte[] boot = Bytes(3000, 1), system = Bytes(5000, 2);
         var package = Package(Line("boot.img", boot) + Line("system.img", system), boot, system);
+        var identity = Identity(package);
         var folder = Path.Combine(dir, "out");
         int exit;
-        var lines = Run(out exit, "prepare", package, Identity(package), folder, "boot.img", "system.img");
+        var lines = Run(out exit, "prepare", package, identity, folder, "boot.img", "system.img");
         Assert.Equal(0, exit);
         Assert.Equal(new[] { "Extracting and authenticating: boot.img", "OK · boot.img", "Extracting and authenticating: system.img", "OK · system.img" }, Messages(lines, "log"));
         Assert.Contains(lines, l => (string)l["kind"] == "progress" && (string)l["name"] == "system.img" && (int)l["percent"] == 100);
@@ -106,7 +107,7 @@ public class ReaderTests : IDisposable
 
         var other = Bytes(3000, 9);
         File.WriteAllBytes((string)paths["boot"], other);
-        lines = Run(out exit, "prepare", package, Identity(package), folder, "boot.img", "system.img");
+        lines = Run(out exit, "prepare", package, identity, folder, "boot.img", "system.img");
         Assert.Equal(0, exit);
         Assert.Equal(new[] { "Checking SHA-256: boot.img", "WARNING - SHA-256 mismatch (content differs from index): boot.img", "Checking SHA-256: system.img", "OK · system.img" }, Messages(lines, "log"));
         Assert.Equal(new object[] { "boot" }, Mismatches(lines));
